@@ -1158,8 +1158,8 @@ namespace PdfEditorApp.Class
 						case 90:
 							link.X1 = link.PdfY1 * 1.3333333333333333;
 							link.X2 = link.PdfY2 * 1.3333333333333333;
-							link.Y1 = (ph - link.PdfX2) * 1.3333333333333333;
-							link.Y2 = (ph - link.PdfX1) * 1.3333333333333333;
+							link.Y1 = link.PdfX1 * 1.3333333333333333;
+							link.Y2 = link.PdfX2 * 1.3333333333333333;
 							break;
 						case 180:
 							link.X1 = (pw - link.PdfX2) * 1.3333333333333333;
@@ -1168,10 +1168,10 @@ namespace PdfEditorApp.Class
 							link.Y2 = link.PdfY2 * 1.3333333333333333;
 							break;
 						case 270:
-							link.X1 = (pw - link.PdfY2) * 1.3333333333333333;
-							link.X2 = (pw - link.PdfY1) * 1.3333333333333333;
-							link.Y1 = link.PdfX1 * 1.3333333333333333;
-							link.Y2 = link.PdfX2 * 1.3333333333333333;
+							link.X1 = (ph - link.PdfY2) * 1.3333333333333333;
+							link.X2 = (ph - link.PdfY1) * 1.3333333333333333;
+							link.Y1 = (pw - link.PdfX2) * 1.3333333333333333;
+							link.Y2 = (pw - link.PdfX1) * 1.3333333333333333;
 							break;
 						default:
 							link.X1 = link.PdfX1 * 1.3333333333333333;
