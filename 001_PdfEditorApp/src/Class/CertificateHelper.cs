@@ -46,12 +46,7 @@ namespace PdfEditorApp.Class
         public static X509Certificate2? LoadFromPem(string path)
         {
             try { return X509Certificate2.CreateFromPemFile(path); }
-            catch (CryptographicException)
-            {
-                try { return new X509Certificate2(path); }
-                catch (Exception) { return null; }
-            }
-            catch (Exception) { return null; }
+            catch (Exception) { return LoadFromDer(path); } // anahtarsız: yalnızca sertifika
         }
 
         public static X509Certificate2? LoadFromDer(string path)
