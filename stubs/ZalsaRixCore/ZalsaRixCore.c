@@ -105,15 +105,20 @@ static int read_pdf_string(const unsigned char **p, const unsigned char *end, un
 	return n;
 }
 
-static void read_recipients(Doc *d, const unsigned char *buf, size_t size)
+/* The first place of key in [p, end); NULL when it isn't there. */
+static const unsigned char *find_key(const unsigned char *p, const unsigned char *end, const char *key)
 {
-	const unsigned char *end = buf + size, *p = buf;
-	const char *key = "/Recipients";
 	size_t klen = strlen(key);
 	for (; p + klen <= end; p++)
-		if (memcmp(p, key, klen) == 0) break;
-	if (p + klen > end) return;
-	for (p += klen; p < end && *p != '['; p++)
+		if (memcmp(p, key, klen) == 0) return p + klen;
+	return NULL;
+}
+
+static void read_recipients(Doc *d, const unsigned char *buf, size_t size)
+{
+	const unsigned char *end = buf + size, *p = find_key(buf, end, "/Recipients");
+	if (!p) return;
+	for (; p < end && *p != '['; p++)
 		if (*p != ' ' && *p != '\r' && *p != '\n' && *p != '\t') return;
 	for (p++; p < end && *p != ']';)
 	{
@@ -225,12 +230,8 @@ EXPORT Doc *Pdf_OpenDocument(const char *path)
 		long size = ftell(f);
 		fseek(f, 0, SEEK_SET);
 		unsigned char *buf = size > 0 ? malloc(size) : NULL;
-		if (buf && fread(buf, 1, size, f) == (size_t)size)
-		{
-			const char *filter = "/Adobe.PubSec";
-			for (long i = 0; i + (long)strlen(filter) <= size; i++)
-				if (memcmp(buf + i, filter, strlen(filter)) == 0) { read_recipients(d, buf, size); break; }
-		}
+		if (buf && fread(buf, 1, size, f) == (size_t)size && find_key(buf, buf + size, "/Adobe.PubSec"))
+			read_recipients(d, buf, size);
 		free(buf);
 		fclose(f);
 	}
