@@ -69,6 +69,9 @@ namespace PdfEditorApp.Class
 		private System.Windows.Point _endBitmapPos;
 		private bool _isDragging;
 
+		// Past the bottom right of any page (bitmap coords): finite, so that its distance to each line still tells them apart
+		private static readonly System.Windows.Point PageEndBitmapPos = new(1e9, 1e9);
+
 		// Spatial selection cache: pageIndex → list of glyph indices to highlight/copy
 		// Reset whenever start/end points change
 		private readonly Dictionary<int, List<int>> _spatialSelectionCache = new();
@@ -297,7 +300,7 @@ namespace PdfEditorApp.Class
 			_endGlyph = data.GlyphCount - 1;
 
 			_startBitmapPos = new System.Windows.Point(0, 0);
-			_endBitmapPos = new System.Windows.Point(double.MaxValue, double.MaxValue);
+			_endBitmapPos = PageEndBitmapPos;
 
 			_spatialSelectionCache.Clear();
 			RedrawHighlights();
@@ -818,7 +821,7 @@ namespace PdfEditorApp.Class
 			else if (pageIndex == first)
 			{
 				// First page: start position to bottom of page
-				result = GetSpatialSelection(pageIndex, startBmp, new System.Windows.Point(double.MaxValue, double.MaxValue));
+				result = GetSpatialSelection(pageIndex, startBmp, PageEndBitmapPos);
 			}
 			else if (pageIndex == last)
 			{
