@@ -90,13 +90,14 @@ namespace PdfEditorApp
                     UseShellExecute = false,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                System.Diagnostics.Process.Start(psi);
-
                 MessageBox.Show(
                     "ZalsaRix başarıyla kaldırıldı.\n\nZalsaRix has been successfully uninstalled.",
                     "ZalsaRix",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
+
+                // Mesaj kapandıktan sonra başlat: uygulama 2 saniye içinde kapanır, klasör kilitli kalmaz
+                System.Diagnostics.Process.Start(psi);
             }
             catch (Exception ex)
             {
