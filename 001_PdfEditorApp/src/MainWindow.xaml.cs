@@ -221,8 +221,10 @@ namespace PdfEditorApp
         {
             if (link.DestPage >= 0 && link.DestPage < PagePanel.Children.Count)
                 ScrollToPage(link.DestPage, 0);
-            else if (!string.IsNullOrEmpty(link.Uri))
-                Process.Start(new ProcessStartInfo(link.Uri) { UseShellExecute = true });
+            // Yalnızca web ve e-posta adresleri açılır: belgenin adını verdiği dosya ya da program çalıştırılmaz
+            else if (Uri.TryCreate(link.Uri, UriKind.Absolute, out var uri) &&
+                     (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeMailto))
+                Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
         }
 
         private void Window_KeyDown(object sender, KeyEventArgs e)
