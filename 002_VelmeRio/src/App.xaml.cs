@@ -214,7 +214,7 @@ $s.Save()
             psi.CreateNoWindow = true;
             psi.UseShellExecute = false;
             psi.WindowStyle = ProcessWindowStyle.Hidden;
-            Process.Start(psi)?.WaitForExit(5000);
+            using (var p = Process.Start(psi)) p?.WaitForExit(5000);
         }
         catch { }
     }

@@ -125,6 +125,7 @@ namespace VelmeRio
                     break;
                 case 2:
                     SetNextButton(L("Kur", "Install"), "\uE896");
+                    BtnNext.Visibility = Visibility.Visible;
                     BtnNext.IsEnabled = true;
                     BtnCancel.Visibility = Visibility.Visible;
                     break;
@@ -162,8 +163,8 @@ namespace VelmeRio
             {
                 // Start installation
                 ShowPage(3);
-                await RunInstallation();
-                ShowPage(4);
+                // Hata olursa kurulum konumu sayfasına dönülür
+                ShowPage(await RunInstallation() ? 4 : 2);
                 return;
             }
 
@@ -201,7 +202,7 @@ namespace VelmeRio
                 InstallPathBox.Text = dlg.FolderName;
         }
 
-        private async Task RunInstallation()
+        private async Task<bool> RunInstallation()
         {
             string installDir = InstallPathBox.Text;
             string exePath = Path.Combine(installDir, "ZalsaRix.exe");
@@ -227,7 +228,7 @@ namespace VelmeRio
                         L("Gömülü uygulama dosyaları bulunamadı.", "Embedded application files not found."),
                         L("Hata", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
                     ShowPage(2);
-                    return;
+                    return false;
                 }
 
                 using var stream = assembly.GetManifestResourceStream(resourceName)!;
@@ -289,12 +290,14 @@ namespace VelmeRio
                 SHChangeNotify(0x08000000, 0, IntPtr.Zero, IntPtr.Zero); // SHCNE_ASSOCCHANGED
                 
                 await Task.Delay(300);
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show(
                     L("Kurulum sırasında hata oluştu:\n" + ex.Message, "Installation error:\n" + ex.Message),
                     L("Hata", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
@@ -419,7 +422,7 @@ $s.Save()
                 psi.Environment["ZALSARIX_SHORTCUT"] = shortcutPath;
                 psi.Environment["ZALSARIX_TARGET"] = targetPath;
                 psi.Environment["ZALSARIX_WORKDIR"] = workingDir;
-                var p = Process.Start(psi);
+                using var p = Process.Start(psi);
                 p?.WaitForExit(5000);
             }
             catch { }
