@@ -97,7 +97,7 @@ namespace PdfEditorApp
                     MessageBoxImage.Information);
 
                 // Mesaj kapandıktan sonra başlat: uygulama 2 saniye içinde kapanır, klasör kilitli kalmaz
-                System.Diagnostics.Process.Start(psi);
+                Process.Start(psi);
             }
             catch (Exception ex)
             {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using PdfEditorApp.Class;
-using static PdfEditorApp.Class.NativePdf;
 
 namespace PdfEditorApp
 {
@@ -27,7 +26,7 @@ namespace PdfEditorApp
             if (recipientCount > 0)
             {
                 var algBuffer = new byte[256];
-                int algLen = NativePdf.Pdf_GetCertRecipientKeyAlgorithm(_docHandle, 0, algBuffer, 256);
+                int algLen = NativePdf.Pdf_GetCertRecipientKeyAlgorithm(_docHandle, 0, algBuffer, algBuffer.Length);
                 string algorithm = algLen > 0 ? System.Text.Encoding.ASCII.GetString(algBuffer, 0, algLen) : "bilinmiyor";
 
                 string algName = algorithm switch
@@ -61,7 +60,7 @@ namespace PdfEditorApp
                 lblPfxInfo.Text = "";
 
                 // Şifre alanı yalnızca PFX/P12 dosyaları için etkin
-                string ext = System.IO.Path.GetExtension(dlg.FileName).ToLowerInvariant();
+                string ext = Path.GetExtension(dlg.FileName).ToLowerInvariant();
                 bool isPfxContainer = ext == ".pfx" || ext == ".p12";
                 txtPfxPassword.IsEnabled = isPfxContainer;
 
