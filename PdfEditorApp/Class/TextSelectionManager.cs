@@ -83,7 +83,7 @@ namespace PdfEditorApp.Class
 		private IntPtr _docHandle;
         #endregion
 
-        #region Properties
+        #region Document and Selection
 
 		// DEBUG LOGGING 
 		private static void LogToFile(string msg)
