@@ -73,7 +73,7 @@ public partial class App : Application
                 foreach (var entry in archive.Entries.Where(e => !string.IsNullOrEmpty(e.Name)))
                 {
                     string dest = Path.Combine(installDir, entry.Name);
-                    ZipFileExtensions.ExtractToFile(entry, dest, true);
+                    entry.ExtractToFile(dest, true);
                 }
             }
 

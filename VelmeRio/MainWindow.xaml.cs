@@ -193,7 +193,7 @@ namespace VelmeRio
 
         private void BrowsePath_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new Microsoft.Win32.OpenFolderDialog
+            var dlg = new OpenFolderDialog
             {
                 Title = L("Kurulum klasörünü seçin", "Select installation folder"),
                 InitialDirectory = InstallPathBox.Text
